@@ -59,6 +59,8 @@ public class MessageOutboxEntry
 
     public string? LastError { get; private set; }
 
+    public DateTime? LastModificationTime { get; private set; }
+
     public IReadOnlyDictionary<string, string> GetHeaders()
     {
         return DeserializeHeaders(HeadersJson);

@@ -49,7 +49,7 @@ public class MessageOutboxStore : IMessageOutboxStore, IMessageOutbox
         // as an exception rather than a silent no-op.
         var entry = await _db.OutboxMessages.SingleAsync(e => e.MessageId == messageId, cancellationToken);
 
-        entry.UpdateState(MessageOutboxState.Publish);
+        entry.UpdateState(MessageOutboxState.Succeeded);
         await _db.SaveChangesAsync(cancellationToken);
     }
 

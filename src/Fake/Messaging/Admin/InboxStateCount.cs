@@ -1,0 +1,3 @@
+namespace Fake.Messaging.Admin;
+
+public record InboxStateCount(MessageInboxState State, long Count);

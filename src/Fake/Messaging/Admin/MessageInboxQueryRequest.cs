@@ -1,0 +1,35 @@
+using System;
+
+namespace Fake.Messaging.Admin;
+
+public class MessageInboxQueryRequest
+{
+    public MessageKind? Kind { get; set; }
+
+    public MessageInboxState? State { get; set; }
+
+    public Guid? MessageId { get; set; }
+
+    public string? ConsumerGroup { get; set; }
+
+    public string? Destination { get; set; }
+
+    /// <summary>Full type name, or the short name after its last dot.</summary>
+    public string? TypeName { get; set; }
+
+    public string? Content { get; set; }
+
+    public string? Error { get; set; }
+
+    /// <summary>A message id (whole or in part) or part of the error text.</summary>
+    public string? Keyword { get; set; }
+
+    public DateTime? From { get; set; }
+
+    public DateTime? To { get; set; }
+
+    /// <summary>1-based.</summary>
+    public int PageIndex { get; set; } = 1;
+
+    public int PageSize { get; set; } = 20;
+}

@@ -1,0 +1,3 @@
+namespace Fake.Messaging.Admin;
+
+public record OutboxStateCount(MessageOutboxState State, long Count);

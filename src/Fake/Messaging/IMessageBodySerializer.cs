@@ -1,0 +1,6 @@
+namespace Fake.Messaging;
+
+public interface IMessageBodySerializer
+{
+    string Serialize(object body);
+}

@@ -1,0 +1,6 @@
+namespace Fake.Messaging;
+
+public interface IMessageRouteResolver
+{
+    MessageRoute Resolve(Message message);
+}

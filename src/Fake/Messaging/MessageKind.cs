@@ -1,0 +1,7 @@
+namespace Fake.Messaging;
+
+public enum MessageKind
+{
+    Event = 0,
+    Command = 1
+}

@@ -1,0 +1,3 @@
+namespace Fake.Messaging;
+
+public record MessageRoute(string Destination, bool Immediate);
