@@ -84,7 +84,7 @@ public class MessageOutboxStore : IMessageOutboxStore, IMessageOutbox
 
         // 在判断超时期之前更新状态，
         // 因为更新会更新某些状态属性。
-        entity.UpdateState(MessageOutboxState.InProgress);
+        entity.MarkInProgress(DateTime.UtcNow + lockTimeout);
 
         // Local time is compared with LastModificationTime, so both must be recorded on the same
         // clock basis for the timeout check to hold.

@@ -1,4 +1,5 @@
 using Fake.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Fake.Messaging.EntityFrameworkCore.Migrations;
@@ -7,6 +8,8 @@ namespace Fake.Messaging.EntityFrameworkCore.Migrations;
 /// One-shot data migration that carries event_outbox + event_inbox rows
 /// into msg_outbox / msg_inbox and then drops the old tables.
 /// </summary>
+[DbContext(typeof(MessagingDbContext))]
+[Migration("20240102000000_MigrateEventLogToMessaging")]
 public class MigrateEventLogToMessaging : Migration
 {
     /// <summary>

@@ -52,7 +52,7 @@ public class MessagingFixture : IAsyncLifetime
     }
 
     public ServiceProvider BuildServices(Action<MessagingOptions>? configure = null,
-        IPhysicalMessageTransport? transport = null)
+        IPhysicalMessageTransport[]? transports = null)
     {
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:Messaging"] = ConnectionString })
@@ -62,7 +62,11 @@ public class MessagingFixture : IAsyncLifetime
         services.AddModule<FakeMessagingEntityFrameworkCoreModule>();
         services.AddMessagingDbContext(configuration, (o, cs) => o.UseMySql(cs, _serverVersion));
         services.Configure(configure ?? (_ => { }));
-        services.AddSingleton(transport ?? Transport);
+        foreach (var transport in transports ?? [Transport])
+        {
+            services.AddSingleton(transport);
+        }
+
         return services.BuildServiceProvider();
     }
 
