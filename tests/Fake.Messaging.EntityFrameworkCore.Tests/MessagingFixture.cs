@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Fake.Data.Seeding;
 using Fake.Modularity;
@@ -11,10 +12,7 @@ using Xunit;
 
 namespace Fake.Messaging.EntityFrameworkCore.Tests;
 
-/// <summary>
-/// A database of its own per test class (dropped at the end), and services built as a host builds
-/// them. The migrations are applied unless a subclass says otherwise.
-/// </summary>
+/// <summary>A database per test class, dropped at the end; services built as a host builds them.</summary>
 public class MessagingFixture : IAsyncLifetime
 {
     private static readonly string ServerConnectionString =
@@ -79,7 +77,33 @@ public class MessagingFixture : IAsyncLifetime
         }
     }
 
-    /// <summary>Runs the test's own SQL in this database; {0}, {1}… become parameters.</summary>
+    /// <summary>Calls a service of a scope of its own, as each caller has.</summary>
+    public async Task<T> InScopeAsync<TService, T>(Func<TService, Task<T>> call, IServiceProvider? services = null)
+        where TService : notnull
+    {
+        await using var scope = (services ?? Services).CreateAsyncScope();
+        return await call(scope.ServiceProvider.GetRequiredService<TService>());
+    }
+
+    public Task InScopeAsync<TService>(Func<TService, Task> call) where TService : notnull =>
+        InScopeAsync<TService, int>(async s => { await call(s); return 0; });
+
+    public Task<MessageOutboxRecord> FindOutboxAsync(Guid id) =>
+        InScopeAsync<IMessageOutboxStore, MessageOutboxRecord>(s => s.FindAsync(id));
+
+    public bool Sent(Guid id) => Transport.Published.Any(e => e.MessageId == id);
+
+    /// <summary>Inserts a row (property: column), each value a parameter.</summary>
+    public Task InsertAsync(string table, object row)
+    {
+        var properties = row.GetType().GetProperties();
+        return SqlAsync(
+            $"INSERT INTO `{table}` ({string.Join(", ", properties.Select(p => p.Name))}) " +
+            $"VALUES ({string.Join(", ", properties.Select((_, i) => "{" + i + "}"))})",
+            properties.Select(p => p.GetValue(row) is Guid id ? id.ToString() : p.GetValue(row)!).ToArray());
+    }
+
+    /// <summary>{0}, {1}… become parameters.</summary>
     public async Task<int> SqlAsync(string sql, params object[] parameters)
     {
         await using var scope = Services.CreateAsyncScope();

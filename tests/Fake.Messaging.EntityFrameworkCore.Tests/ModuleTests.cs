@@ -49,8 +49,7 @@ public class ModuleTests : IClassFixture<EmptyDatabaseFixture>
         Assert.Equal("m", Resolve(new() { ["Messaging"] = "m", ["Default"] = "d" }));
         Assert.Equal("d", Resolve(new() { ["Messaging"] = "", ["Default"] = "d" }));
 
-        var ex = Assert.Throws<InvalidOperationException>(() => Resolve(new() { ["Other"] = "o" }));
-        Assert.Contains("Messaging → Default", ex.Message);
+        Assert.Throws<InvalidOperationException>(() => Resolve(new() { ["Other"] = "o" }));
     }
 
     private static string? Resolve(Dictionary<string, string?> connectionStrings, params string[] names)

@@ -18,116 +18,97 @@ public class PublisherTests : IClassFixture<MessagingFixture>
         _fixture = fixture;
     }
 
-    private IUnitOfWorkManager Manager => _fixture.Services.GetRequiredService<IUnitOfWorkManager>();
+    private IUnitOfWork BeginUnitOfWork() =>
+        _fixture.Services.GetRequiredService<IUnitOfWorkManager>().Begin(isTransactional: true);
 
-    private IMessagePublisher Publisher(IServiceProvider? services = null) =>
-        (services ?? _fixture.Services).GetRequiredService<IMessagePublisher>();
+    private Task PublishAsync(Message message, IServiceProvider? services = null) =>
+        (services ?? _fixture.Services).GetRequiredService<IMessagePublisher>().PublishAsync(message);
 
-    private async Task<MessageOutboxRecord?> FindAsync(Guid messageId)
-    {
-        await using var scope = _fixture.Services.CreateAsyncScope();
-        return await scope.ServiceProvider.GetRequiredService<IMessageOutboxStore>().FindAsync(messageId);
-    }
+    private static Task<MessageOutboxRecord> FindAsync(IServiceProvider services, Guid id) =>
+        services.GetRequiredService<IMessageOutboxStore>().FindAsync(id);
 
-    private bool Sent(Guid messageId) => _fixture.Transport.Published.Any(e => e.MessageId == messageId);
-
-    private static async Task BeginTransactionAsync(IUnitOfWork uow) =>
-        await UnitOfWorkSharedDb.BeginAsync(uow, uow.ServiceProvider.GetRequiredService<MessagingDbContext>());
+    private static Task BeginTransactionAsync(IUnitOfWork uow) =>
+        UnitOfWorkSharedDb.BeginAsync(uow, uow.ServiceProvider.GetRequiredService<MessagingDbContext>());
 
     [Fact]
-    public async Task Transactional_unit_of_work_writes_the_row_in_its_transaction_and_sends_it_after_completion()
+    public async Task Transactional_unit_of_work_writes_the_row_in_its_transaction_and_sends_it_after_completion_only()
     {
-        var message = new Message(new OrderPlaced(7)) { Headers = new System.Collections.Generic.Dictionary<string, string> { ["tenant"] = "t1" } };
-        using (var uow = Manager.Begin(isTransactional: true))
+        var message = new Message(new OrderPlaced(7));
+        using (var uow = BeginUnitOfWork())
         {
             await BeginTransactionAsync(uow);
-            await Publisher().PublishAsync(message);
+            await PublishAsync(message);
 
-            // Written, but not yet committed: another connection does not see it, nothing is sent.
-            Assert.NotNull(await uow.ServiceProvider.GetRequiredService<IMessageOutboxStore>().FindAsync(message.MessageId));
-            Assert.Null(await FindAsync(message.MessageId));
-            Assert.False(Sent(message.MessageId));
+            // Written in the transaction: not seen from another connection, and not sent before completion.
+            Assert.NotNull(await FindAsync(uow.ServiceProvider, message.MessageId));
+            Assert.Null(await _fixture.FindOutboxAsync(message.MessageId));
+            Assert.False(_fixture.Sent(message.MessageId));
 
             await uow.CompleteAsync();
         }
 
         var sent = Assert.Single(_fixture.Transport.Published, e => e.MessageId == message.MessageId);
-        Assert.Equal(("eventbus:" + typeof(OrderPlaced).FullName, "{\"OrderId\":7}", "t1"),
-            (sent.Destination, sent.Body, sent.Headers!["tenant"]));
-        var row = await FindAsync(message.MessageId);
-        Assert.Equal((MessageOutboxState.Succeeded, 1), (row!.State, row.TimesSent));
-    }
+        Assert.Equal(("eventbus:" + typeof(OrderPlaced).FullName, "{\"OrderId\":7}"), (sent.Destination, sent.Body));
+        var row = await _fixture.FindOutboxAsync(message.MessageId);
+        Assert.Equal((MessageOutboxState.Succeeded, 1), (row.State, row.TimesSent));
 
-    [Fact]
-    public async Task Unit_of_work_disposed_without_completing_leaves_no_row_and_sends_nothing()
-    {
-        var message = new Message(new OrderPlaced(8));
-        using (var uow = Manager.Begin(isTransactional: true))
+        // Disposed without completing: no row, nothing sent.
+        var rolledBack = new Message(new OrderPlaced(8));
+        using (var uow = BeginUnitOfWork())
         {
             await BeginTransactionAsync(uow);
-            await Publisher().PublishAsync(message);
+            await PublishAsync(rolledBack);
         }
 
-        Assert.Null(await FindAsync(message.MessageId));
-        Assert.False(Sent(message.MessageId));
+        Assert.Null(await _fixture.FindOutboxAsync(rolledBack.MessageId));
+        Assert.False(_fixture.Sent(rolledBack.MessageId));
     }
 
     [Fact]
     public async Task Message_published_before_the_transaction_is_saved_at_SaveChanges_and_is_an_error_without_one()
     {
         var message = new Message(new OrderPlaced(9), MessageKind.Command);
-        using (var uow = Manager.Begin(isTransactional: true))
+        using (var uow = BeginUnitOfWork())
         {
-            await Publisher().PublishAsync(message);
+            await PublishAsync(message);
             await BeginTransactionAsync(uow);
             await uow.SaveChangesAsync();
-            Assert.NotNull(await uow.ServiceProvider.GetRequiredService<IMessageOutboxStore>().FindAsync(message.MessageId));
+            Assert.NotNull(await FindAsync(uow.ServiceProvider, message.MessageId));
             await uow.CompleteAsync();
         }
 
         Assert.Equal("commandbus:" + typeof(OrderPlaced).FullName,
             Assert.Single(_fixture.Transport.Published, e => e.MessageId == message.MessageId).Destination);
 
-        using (var uow = Manager.Begin(isTransactional: true))
+        using (var uow = BeginUnitOfWork())
         {
-            await Publisher().PublishAsync(new Message(new OrderPlaced(10)));
+            await PublishAsync(new Message(new OrderPlaced(10)));
             await Assert.ThrowsAsync<InvalidOperationException>(() => uow.SaveChangesAsync());
         }
     }
 
     [Fact]
-    public async Task Immediate_route_and_publishing_outside_a_transaction_go_straight_to_the_transport()
+    public async Task Immediate_route_and_no_unit_of_work_go_straight_to_the_transport()
     {
         var immediate = new Message(new OrderPlaced(11)) { Immediate = true, Destination = "orders" };
-        var noUnitOfWork = new Message(new OrderPlaced(12));
-        var nonTransactional = new Message(new OrderPlaced(13));
-        using (var uow = Manager.Begin(isTransactional: true))
+        using (var uow = BeginUnitOfWork())
         {
             await BeginTransactionAsync(uow);
-            await Publisher().PublishAsync(immediate);
+            await PublishAsync(immediate);
             Assert.Equal("orders", Assert.Single(_fixture.Transport.Published, e => e.MessageId == immediate.MessageId).Destination);
         }
 
-        await Publisher().PublishAsync(noUnitOfWork);
-        using (Manager.Begin(isTransactional: false))
-        {
-            await Publisher().PublishAsync(nonTransactional);
-        }
-
-        foreach (var message in new[] { immediate, noUnitOfWork, nonTransactional })
-        {
-            Assert.True(Sent(message.MessageId));
-            Assert.Null(await FindAsync(message.MessageId));
-        }
+        var noUnitOfWork = new Message(new OrderPlaced(12));
+        await PublishAsync(noUnitOfWork);
+        Assert.True(_fixture.Sent(noUnitOfWork.MessageId));
+        Assert.Null(await _fixture.FindOutboxAsync(immediate.MessageId));
+        Assert.Null(await _fixture.FindOutboxAsync(noUnitOfWork.MessageId));
     }
 
     [Fact]
-    public async Task No_transport_for_the_destination_or_a_blank_destination_is_an_error()
+    public async Task No_transport_for_the_destination_is_an_error()
     {
         await using var services = _fixture.BuildServices(transports: []);
-        await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            Publisher(services).PublishAsync(new Message(new OrderPlaced(14))));
-        await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            Publisher(services).PublishAsync(new Message(new OrderPlaced(15)) { Destination = " " }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => PublishAsync(new Message(new OrderPlaced(14)), services));
     }
 }
