@@ -2,7 +2,7 @@
 # Installs MariaDB when it is missing, starts it without systemd and creates the test user.
 # Safe to run twice.
 set -e
-if ! command -v mariadbd >/dev/null 2>&1 && ! command -v mysqld >/dev/null 2>&1; then
+if ! dpkg -s mariadb-server >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y mariadb-server
 fi
