@@ -57,6 +57,7 @@ public class OutboxAdminTests : IClassFixture<MessagingFixture>, IAsyncLifetime
         Assert.Equal("r3", await Query(new() { MessageId = Id("r3") }));
         Assert.Equal("r2", await Query(new() { Destination = " bus:Shop.Ship " }));
         Assert.Equal("r1", await Query(new() { TypeName = "OrderPlaced" }));
+        Assert.Equal("r3", await Query(new() { TypeName = "Shop.XOrderPlaced" }));
         Assert.Equal("r1", await Query(new() { TransactionId = "alpha" }));
         Assert.Equal("r2", await Query(new() { Content = "pear" }));
         Assert.Equal("r1", await Query(new() { Keyword = Id("r1").ToString() }));
