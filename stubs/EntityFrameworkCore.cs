@@ -23,12 +23,6 @@ namespace Fake.EntityFrameworkCore
         {
         }
 
-        public override int SaveChanges(bool acceptAllChangesOnSuccess)
-        {
-            StampModificationTime();
-            return base.SaveChanges(acceptAllChangesOnSuccess);
-        }
-
         public override Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess,
             CancellationToken cancellationToken = default)
         {
