@@ -82,10 +82,6 @@ public class MessageOutboxStore : IMessageOutboxStore, IMessageOutbox
         if (!needProcess)
             return false;
 
-        // 在判断超时期之前更新状态，
-        // 因为更新会更新某些状态属性。
-        entity.MarkInProgress(DateTime.UtcNow + lockTimeout);
-
         // Local time is compared with LastModificationTime, so both must be recorded on the same
         // clock basis for the timeout check to hold.
         var now = DateTime.Now;
@@ -108,6 +104,9 @@ public class MessageOutboxStore : IMessageOutboxStore, IMessageOutbox
         // --------------------------
         // 先硬指派为 InProgress 状态
         // --------------------------
+        // 在判断超时期之后才更新状态，
+        // 因此被拒绝的认领不会留下待保存的修改。
+        entity.MarkInProgress(DateTime.UtcNow + lockTimeout);
         var affected = await _db.SaveChangesAsync(cancellationToken);
         // The claim only counts if the save actually wrote rows; zero affected rows reports the
         // message as not claimed.

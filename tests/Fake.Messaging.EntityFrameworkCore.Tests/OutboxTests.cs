@@ -84,7 +84,10 @@ public class OutboxTests : IClassFixture<MessagingFixture>, IAsyncLifetime
             o.OutboxLockTimeout = TimeSpan.FromMinutes(1);
         });
 
+        var other = await EnqueueAsync();
         Assert.False(await Dispatcher(services).DispatchOneAsync(id));
+        // A refused claim is not written by the store's next save.
+        Assert.True(await Store(async s => !await s.TryMarkInProgressAsync(id, TimeSpan.FromMinutes(1)) && await s.TryMarkInProgressAsync(other)));
         var row = await _fixture.FindOutboxAsync(id);
         Assert.Equal((MessageOutboxState.Waiting, 0), (row.State, row.TimesSent));
 
@@ -93,8 +96,6 @@ public class OutboxTests : IClassFixture<MessagingFixture>, IAsyncLifetime
         Assert.True(await Dispatcher(services).DispatchOneAsync(id));
 
         // Only Waiting and Failed rows are claimed.
-        var other = await EnqueueAsync();
-        Assert.True(await Store(s => s.TryMarkInProgressAsync(other)));
         Assert.False(await Store(s => s.TryMarkInProgressAsync(other)));
         Assert.False(await Store(s => s.TryMarkInProgressAsync(Guid.NewGuid())));
     }
