@@ -29,10 +29,9 @@ public class MigrateEventLogToMessaging : Migration
         //   State         → copied as is
         //   Kind = 0
         //   HeadersJson → empty `{}`
-        var tableName = FakeDbProperties.GetTableName("event_outbox");
-        // Despite its name, this holds the legacy inbox table, which is the copy source and is
-        // dropped later; msgIn is the target.
-        var destInbox = FakeDbProperties.GetTableName("event_inbox");
+        var eventOutbox = FakeDbProperties.GetTableName("event_outbox");
+        // The legacy inbox table is the copy source and is dropped later; msgIn is the target.
+        var eventInbox = FakeDbProperties.GetTableName("event_inbox");
         // Each SQL block checks information_schema first and runs the INSERT through PREPARE, so a
         // database without the legacy table executes a harmless SELECT 1 instead of failing on a
         // missing table.
@@ -43,7 +42,7 @@ public class MigrateEventLogToMessaging : Migration
         migrationBuilder.Sql($$"""
             SET @__fk_event_outbox_exists := (
                 SELECT COUNT(1) FROM information_schema.tables
-                WHERE table_schema = DATABASE() AND table_name = '{{tableName}}'
+                WHERE table_schema = DATABASE() AND table_name = '{{eventOutbox}}'
             );
             SET @__sql := IF(
                 @__fk_event_outbox_exists > 0,
@@ -63,7 +62,7 @@ public class MigrateEventLogToMessaging : Migration
                     `CreationTime`,
                     `LockExpiresAt`,
                     NULL
-                 FROM `{{tableName}}` src
+                 FROM `{{eventOutbox}}` src
                  WHERE NOT EXISTS (
                      SELECT 1 FROM `{{msgOut}}` m WHERE m.`MessageId` = src.`EventId`
                  )',
@@ -79,7 +78,7 @@ public class MigrateEventLogToMessaging : Migration
         migrationBuilder.Sql($$"""
             SET @__fk_event_inbox_exists := (
                 SELECT COUNT(1) FROM information_schema.tables
-                WHERE table_schema = DATABASE() AND table_name = '{{destInbox}}'
+                WHERE table_schema = DATABASE() AND table_name = '{{eventInbox}}'
             );
             SET @__sql := IF(
                 @__fk_event_inbox_exists > 0,
@@ -97,7 +96,7 @@ public class MigrateEventLogToMessaging : Migration
                     `State`,
                     `ProcessedTime`,
                     `ErrorMessage`
-                 FROM `{{destInbox}}` src
+                 FROM `{{eventInbox}}` src
                  WHERE NOT EXISTS (
                      SELECT 1 FROM `{{msgIn}}` m
                      WHERE m.`MessageId` = src.`EventId` AND m.`ConsumerGroup` = ''eventbus''
@@ -112,8 +111,8 @@ public class MigrateEventLogToMessaging : Migration
         // 2. Drop old tables
         // ---------------------------------------------------------------
         migrationBuilder.Sql($"""
-            DROP TABLE IF EXISTS `{destInbox}`;
-            DROP TABLE IF EXISTS `{tableName}`;
+            DROP TABLE IF EXISTS `{eventInbox}`;
+            DROP TABLE IF EXISTS `{eventOutbox}`;
             """);
     }
 
