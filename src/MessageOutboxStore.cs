@@ -146,11 +146,11 @@ public class MessageOutboxStore : IMessageOutboxStore, IMessageOutbox
 
     public async Task<MessageOutboxRecord> FindAsync(Guid messageId, CancellationToken cancellationToken = default)
     {
-        var e = await _db.OutboxMessages.AsNoTracking()
+        var entry = await _db.OutboxMessages.AsNoTracking()
             .SingleOrDefaultAsync(e => e.MessageId == messageId, cancellationToken);
 
         // Returns null for an unknown id instead of throwing.
-        return e?.ToRecord();
+        return entry?.ToRecord();
     }
 
     public async Task ResetForRetryAsync(Guid messageId, CancellationToken cancellationToken = default)

@@ -150,7 +150,7 @@ public class ReliableMessagePublisher : IMessagePublisher
 
     private async Task SaveAsync(IUnitOfWork uow, MessageEnvelope envelope, IOutboxEnlistableTransaction enlistable, CancellationToken cancellationToken)
     {
-        var db = enlistable.GetDbTransaction() ?? throw new InvalidOperationException("GetDbTransaction() returned null.");
+        var dbTransaction = enlistable.GetDbTransaction() ?? throw new InvalidOperationException("GetDbTransaction() returned null.");
         var store = uow.ServiceProvider.GetRequiredService<IMessageOutboxStore>();
         // An envelope without a transaction id is copied with the enlisting transaction's id, so
         // dispatch by transaction can find it; an existing id is kept.
@@ -166,7 +166,7 @@ public class ReliableMessagePublisher : IMessagePublisher
                 TypeName = envelope.TypeName,
                 TransactionId = enlistable.TransactionId.ToString()
             };
-        await store.EnqueueInTransactionAsync(toSave, db, cancellationToken);
+        await store.EnqueueInTransactionAsync(toSave, dbTransaction, cancellationToken);
 
         // A HashSet keeps each transaction id once, so several messages in one transaction lead to
         // a single dispatch call.
