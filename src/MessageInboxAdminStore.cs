@@ -31,7 +31,7 @@ public class MessageInboxAdminStore : IMessageInboxAdminStore
         var pageSize = Math.Clamp(request.PageSize, 1, 200);
 
         // No tracking because this path only reads; retry uses a tracked query instead.
-        var query = _context.InboxMessages.AsNoTracking().AsQueryable();
+        var query = _context.InboxMessages.AsNoTracking();
 
         if (request.Kind.HasValue) query = query.Where(e => e.Kind == request.Kind.Value);
         if (request.State.HasValue) query = query.Where(e => e.State == request.State.Value);
@@ -126,7 +126,7 @@ public class MessageInboxAdminStore : IMessageInboxAdminStore
     public async Task<IReadOnlyList<InboxStateCount>> GetStateCountsAsync(MessageKind? kind = null,
         CancellationToken cancellationToken = default)
     {
-        var query = _context.InboxMessages.AsNoTracking().AsQueryable();
+        var query = _context.InboxMessages.AsNoTracking();
         if (kind.HasValue) query = query.Where(e => e.Kind == kind.Value);
         // States with no rows are absent from the result rather than reported as zero.
         var rows = await query.GroupBy(e => e.State)

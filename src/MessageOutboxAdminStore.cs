@@ -30,8 +30,7 @@ public class MessageOutboxAdminStore : IMessageOutboxAdminStore
         var pageSize = Math.Clamp(request.PageSize, 1, 200);
 
         IQueryable<MessageOutboxEntry> query = _context.OutboxMessages
-            .AsNoTracking()
-            .AsQueryable();
+            .AsNoTracking();
 
         if (request.Kind.HasValue)
         {
@@ -144,7 +143,7 @@ public class MessageOutboxAdminStore : IMessageOutboxAdminStore
         MessageKind? kind = null,
         CancellationToken cancellationToken = default)
     {
-        IQueryable<MessageOutboxEntry> query = _context.OutboxMessages.AsNoTracking().AsQueryable();
+        IQueryable<MessageOutboxEntry> query = _context.OutboxMessages.AsNoTracking();
         if (kind.HasValue)
         {
             query = query.Where(e => e.Kind == kind.Value);
